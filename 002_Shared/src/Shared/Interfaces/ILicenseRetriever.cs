@@ -1,0 +1,7 @@
+namespace GalneRo.Interfaces
+{
+    public interface ILicenseRetriever
+    {
+        string GetKey();
+    }
+}

@@ -1,0 +1,9 @@
+namespace GalneRo.Models
+{
+  public enum EntryType
+  {
+    Good,
+    Info,
+    Bad
+  }
+}
