@@ -47,6 +47,7 @@ namespace CymeLor
             try
             {
                 var res = client.Post(req);
+                if (!res.IsSuccessful) throw res.ErrorException ?? new Exception(res.StatusDescription);
             }
             catch
             {
