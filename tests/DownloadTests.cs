@@ -26,11 +26,10 @@ namespace CymeLor.Tests
 
         private static UpdaterAction Action(string file, string md5 = null)
         {
-            var data = Path.Combine(StandIn.Data, "files", file);
             return new UpdaterAction
             {
                 Url = StandIn.BASE_URL + "files/" + file,
-                Md5 = md5 ?? BitConverter.ToString(MD5.Create().ComputeHash(File.Exists(data) ? File.ReadAllBytes(data) : new byte[0])).Replace("-", ""),
+                Md5 = md5 ?? BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(StandIn.Data, "files", file)))).Replace("-", ""),
                 NewVersion = "2.0.0.0",
                 SubscriptionId = "S-100",
                 UpdateVersionId = "UV-200"
@@ -51,7 +50,7 @@ namespace CymeLor.Tests
 
                 Assert.Equal("FuseDocsApp-2.0.0.0.msi", Path.GetFileName(path));
                 Assert.True(serverDownloads.IHaveFile(action.Url));
-                var error = Assert.Throws<UpdaterException>(() => NewDownloadManager().DownloadFile(Action("FuseDocsExcel.msi"), peerConfig));
+                var error = Assert.Throws<UpdaterException>(() => NewDownloadManager().DownloadFile(Action("FuseDocsExcel.msi", ""), peerConfig));
                 Assert.Contains("404", error.Message);
             }
             finally
