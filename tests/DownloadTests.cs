@@ -52,6 +52,14 @@ namespace CymeLor.Tests
                 Assert.True(serverDownloads.IHaveFile(action.Url));
                 var error = Assert.Throws<UpdaterException>(() => NewDownloadManager().DownloadFile(Action("FuseDocsExcel.msi", ""), peerConfig));
                 Assert.Contains("404", error.Message);
+
+                // The server's copy is held open by another program: the peer is told of the error, not sent an empty file.
+                using (File.Open(serverDownloads.DownloadFile(action.Url, null), FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    error = Assert.Throws<UpdaterException>(() => NewDownloadManager().DownloadFile(action, peerConfig));
+                }
+                Assert.Equal("DownloadError", error.Summary);
+                Assert.Contains("500", error.Message);
             }
             finally
             {
@@ -60,7 +68,7 @@ namespace CymeLor.Tests
         }
 
         [Fact]
-        public void DownloadWithTheWrongMd5IsRejectedAndNotKept()
+        public void DownloadWithTheWrongOrNoMd5IsRejectedAndNotKept()
         {
             var downloadManager = NewDownloadManager();
             var action = Action("FuseDocsApp-2.0.0.0.msi", "0123456789abcdef0123456789abcdef");
@@ -70,6 +78,9 @@ namespace CymeLor.Tests
             Assert.Equal("Md5Mismatch", error.Summary);
             Assert.Equal("UV-200", error.UpdateVersionId);
             Assert.False(downloadManager.IHaveFile(action.Url));
+
+            action.Md5 = null;
+            Assert.Equal("Md5Mismatch", Assert.Throws<UpdaterException>(() => downloadManager.DownloadFile(action, null)).Summary);
         }
 
         [Fact]

@@ -389,8 +389,8 @@ namespace CymeLor
                     Thread.Sleep(5000);
                 }
 
-                string stdout = process.StandardOutput.ReadToEnd();
-                string stderr = process.StandardError.ReadToEnd();
+                string stdout = process.HasExited ? process.StandardOutput.ReadToEnd() : "";
+                string stderr = process.HasExited ? process.StandardError.ReadToEnd() : "";
 
                 string resultLogPath = File.Exists(logfile) ? logfile : "None created";
 

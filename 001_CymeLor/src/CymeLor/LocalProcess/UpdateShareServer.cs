@@ -168,6 +168,7 @@ namespace CymeLor
             }
             catch (Exception exception)
             {
+                e.Response.StatusCode = 500;
                 _log.Log(EventLogEntryType.Error, "Error in request to UpdateShareServer: " + exception.Message);
             }
 

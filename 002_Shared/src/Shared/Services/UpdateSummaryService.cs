@@ -244,7 +244,7 @@ namespace GalneRo.Services
             var daltetecLines = GetUpdateEventEntries(debug, "DALTETECUpdater", out var daltetecIncompleteUpdate);
             var fwLines = GetUpdateEventEntries(debug, "CymeLor", out var fwIncompleteUpdate);
 
-            incompleteUpdate = daltetecIncompleteUpdate & fwIncompleteUpdate;
+            incompleteUpdate = daltetecIncompleteUpdate | fwIncompleteUpdate;
 
             return daltetecLines.Union(fwLines).OrderBy(x => x.DateTime);
         }

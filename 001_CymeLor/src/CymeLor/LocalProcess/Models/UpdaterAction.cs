@@ -16,7 +16,7 @@ namespace CymeLor.Models
         [JsonProperty("md5")]
         public string Md5
         {
-            get { return _md5.ToLower();}
+            get { return _md5?.ToLower();}
             set { _md5 = value;}
         }
 
