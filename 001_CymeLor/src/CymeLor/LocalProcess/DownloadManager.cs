@@ -96,7 +96,7 @@ namespace CymeLor
             {
                 client.DownloadFile(source, tempFile);
                 var disposition = client.ResponseHeaders["Content-Disposition"];
-                filename = disposition != null ? Path.GetFileName(new ContentDisposition(disposition).FileName) : Path.GetFileName(new Uri(url).LocalPath);
+                filename = Path.GetFileName(disposition != null ? new ContentDisposition(disposition).FileName : new Uri(url).LocalPath);
             }
 
             var target = Path.Combine(folder, Key(url));
