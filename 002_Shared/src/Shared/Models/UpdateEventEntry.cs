@@ -16,7 +16,7 @@ namespace GalneRo.Models
 
             switch (e.Level)
             {
-                case 3:
+                case (byte)StandardEventLevel.Warning:
                    EntryType = EntryType.Bad;
                     break;
                 default:
