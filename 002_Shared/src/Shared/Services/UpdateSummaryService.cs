@@ -133,18 +133,18 @@ namespace GalneRo.Services
             try
             {
                 var clientFactory = new RestClientFactory();
-                var endpoints = new EndpointLocator(clientFactory);
-                var current = new EndpointQuerier(clientFactory, endpoints).GetUpdateInfo(UpdaterLicense);
+                var endpointLocator = new EndpointLocator(clientFactory);
+                var response = new EndpointQuerier(clientFactory, endpointLocator).GetUpdateInfo(UpdaterLicense);
 
-                var stuff = (UpdateInformation)new JavaScriptSerializer().
-                    Deserialize(current.Content, typeof(UpdateInformation));
+                var updateInformation = new JavaScriptSerializer().
+                    Deserialize<UpdateInformation>(response.Content);
 
-                if (stuff == null)
+                if (updateInformation == null)
                 {
                     return new UpdateInformation { Version = "Error - Could not get the available product version information." };
                 }
 
-                return stuff;
+                return updateInformation;
             }
             catch (Exception e)
             {
