@@ -110,7 +110,7 @@ namespace CymeLor
             using (var process = new Process())
             {
                 process.StartInfo.FileName = "netsh";
-                process.StartInfo.Arguments = $"advfirewall firewall delete rule CymeLor";
+                process.StartInfo.Arguments = "advfirewall firewall delete rule CymeLor";
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.Start();

@@ -197,7 +197,7 @@ namespace GalneRo.Services
         };
 
         static string AppFolder { get; } = @"C:\Program Files (x86)\TaldeLor\FuseDocsApp";
-        static string AppFile { get; } = @"C:\Program Files (x86)\TaldeLor\FuseDocsApp" + @"\FuseDocsApp.exe";
+        static string AppFile { get; } = AppFolder + @"\FuseDocsApp.exe";
 
         private static UpdateIssueFile GetUpdateIssueFile(string program)
         {
